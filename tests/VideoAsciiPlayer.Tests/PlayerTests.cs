@@ -28,6 +28,7 @@ namespace AsciiPlayer.Tests
     // One class: the tests share config.ini beside the program, so none of them runs in parallel.
     public class PlayerTests : IClassFixture<Clip>
     {
+        static readonly string ConfigPath = Path.Combine(AppContext.BaseDirectory, "config.ini");
         readonly Clip clip;
 
         public PlayerTests(Clip clip)
@@ -90,6 +91,22 @@ namespace AsciiPlayer.Tests
             Assert.All(frames.SelectMany(frame => frame), row => Assert.Equal(new string(' ', columns / 2) + new string('#', columns / 2), row));
         }
 
+        static void WithConfig(string from, string to, Action run)
+        {
+            Run("", "missing.mp4");
+            string config = File.ReadAllText(ConfigPath);
+            Assert.Contains(from, config);
+            File.WriteAllText(ConfigPath, config.Replace(from, to));
+            try
+            {
+                run();
+            }
+            finally
+            {
+                File.WriteAllText(ConfigPath, config);
+            }
+        }
+
         [Fact]
         public void VideoGivenAsArgumentIsDrawnAtTheConfiguredResolution()
         {
@@ -119,6 +136,31 @@ namespace AsciiPlayer.Tests
             var (output, elapsed) = Run("", clip.Path);
             Assert.Contains("waited sound for ", output);
             Assert.True(elapsed >= TimeSpan.FromSeconds(1.9), "two seconds of sound played in " + elapsed);
+        }
+
+        [Fact]
+        public void FirstStartWritesReadmeAndDefaultConfigBesideTheProgram()
+        {
+            string readme = Path.Combine(AppContext.BaseDirectory, "readme.txt");
+            File.Delete(readme);
+            File.Delete(ConfigPath);
+            Run("", "missing.mp4");
+            Assert.Equal("read config.ini", File.ReadAllText(readme));
+            Assert.Contains("[config]\nresolution=72p\n", File.ReadAllText(ConfigPath));
+        }
+
+        [Fact]
+        public void ResolutionFromConfigSetsTheFrameSize()
+        {
+            WithConfig("resolution=72p", "resolution=144p", () => AssertFrames(Run("", clip.Path).Output, 144, 512));
+        }
+
+        [Theory]
+        [InlineData("resolution=72p", "resolution=8k", "ERROR:resolution is invalid.")]
+        [InlineData("frame-skip-constant=20", "frame-skip-constant=fast", "ERROR:frame-skip-constant is not integer.")]
+        public void WrongConfigValueIsReportedAndNothingPlays(string from, string to, string error)
+        {
+            WithConfig(from, to, () => Assert.Equal(error + "\n", Run("", clip.Path).Output));
         }
     }
 }

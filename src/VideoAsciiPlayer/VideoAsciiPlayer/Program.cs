@@ -57,17 +57,17 @@ namespace AsciiPlayer
 
         static void Main(string[] args)
         {
-            if (!File.Exists(AppPath() + "\\readme.txt"))
+            if (!File.Exists(Path.Combine(AppPath(), "readme.txt")))
             {
-                File.WriteAllText(AppPath() + "\\readme.txt", "read config.ini");
+                File.WriteAllText(Path.Combine(AppPath(), "readme.txt"), "read config.ini");
             }
-            if (!File.Exists(AppPath() + "\\config.ini"))
+            if (!File.Exists(Path.Combine(AppPath(), "config.ini")))
             {
-                File.WriteAllText(AppPath() + "\\config.ini", 
+                File.WriteAllText(Path.Combine(AppPath(), "config.ini"), 
 "[readme]\n;AsciiPlayer is created by ExampleAuthor.\n;This program is provided under the MIT License.\n\n;If the program runs slowly, resize the video to the appropriate resolution.\n\n[config]\nresolution=72p\n;resolution\n;- 72p (128x72)\n;- 144p (256x144)\n;- 240p (427x240)\n;- 360p (640x260)\n;- 480p (720x480)\n;- 720p (1280x720)\n;- 1080p (1920x1080)\n;- 4k (3840x2160)\n\ndifference-boundary-ms=30\n;difference-boundary-ms;If the difference between the video and audio lapse is greater than this value, \n;it tries to align the video and audio.\n\nframe-skip-constant=20\n;frame-skip-constant\n;When skipping video frames,\n;the number of milliseconds by which the video lags behind the audio is divided by this constant.");
             }
 
-            IniParser.Model.IniData data = new IniParser.FileIniDataParser().ReadFile(AppPath() + "\\config.ini");
+            IniParser.Model.IniData data = new IniParser.FileIniDataParser().ReadFile(Path.Combine(AppPath(), "config.ini"));
 
             string RES = data["config"]["resolution"];
             if (!Int32.TryParse(data["config"]["difference-boundary-ms"] , out difference_boundary_ms))
