@@ -33,7 +33,7 @@ namespace NAudio.Wave
         {
             WaveFormat format = provider.WaveFormat;
             // 10 ms of samples a read, whole blocks only
-            byte[] buffer = new byte[Math.Max(format.BlockAlign, format.AverageBytesPerSecond / 100 / format.BlockAlign * format.BlockAlign)];
+            byte[] buffer = new byte[format.AverageBytesPerSecond / 100 / format.BlockAlign * format.BlockAlign];
             Stopwatch clock = Stopwatch.StartNew();
             long played = 0;
             while (!stopped)
