@@ -5,7 +5,6 @@ using NAudio.Utils;
 using NAudio.Wave;
 using OpenCvSharp;
 using OpenCvSharp.Aruco;
-using System;
 using System.IO;
 using System.Threading;
 using System.Security.Policy;
