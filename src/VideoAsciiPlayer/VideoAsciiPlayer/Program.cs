@@ -294,7 +294,7 @@ namespace AsciiPlayer
                             System.Console.SetOut(writer);
                             System.Console.SetCursorPosition(0, 0);
                             System.Console.WriteLine(line_builder.ToString());
-                            int POS_MSEC = (int)video.PosMsec;
+                            int POS_MSEC = video.PosMsec;
                             double NA_PoS = audioOutput.GetPositionTimeSpan().TotalMilliseconds;
 
                             double diff = POS_MSEC - NA_PoS;
