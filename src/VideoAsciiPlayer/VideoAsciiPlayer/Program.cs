@@ -135,7 +135,6 @@ namespace AsciiPlayer
                     OpenCvSharp.VideoCapture video = new OpenCvSharp.VideoCapture(VideoPath);
                     Mat frame = new Mat();
                     double frameCount = video.Get(VideoCaptureProperties.FrameCount);
-                    video.Get(VideoCaptureProperties.Fps);
                     Size resolution_org = new Size(video.Get(VideoCaptureProperties.FrameWidth), video.Get(VideoCaptureProperties.FrameHeight));
                     bool resize = resolution != resolution_org;
 
